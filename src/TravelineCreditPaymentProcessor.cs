@@ -119,7 +119,7 @@ namespace Resto.Front.Api.IxteTra
                 {
                     guestId = data.Selected.id,
                     paymentMethod = "Credit",
-                    roomStayId = data.Selected.roomStays.FirstOrDefault()?.id,
+                    roomStayId = data.Selected.roomStays?.FirstOrDefault()?.id,
                     services = GetServices(sum, order),
                 };
 

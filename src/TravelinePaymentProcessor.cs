@@ -120,7 +120,7 @@ namespace Resto.Front.Api.IxteTra
                 {
                     guestId = data.Selected.id,
                     paymentMethod = "Deposit",
-                    roomStayId = data.Selected.roomStays.FirstOrDefault()?.id,
+                    roomStayId = data.Selected.roomStays?.FirstOrDefault()?.id,
                     services = GetServices(sum, order),
                 };
 

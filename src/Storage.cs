@@ -4,8 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
+using Resto.Front.Api.IxteTra.Models;
 
-namespace Resto.Front.Api.IxteTra
+namespace Resto.Front.Api.IxteTra.Windows
 {
     public static class Storage
     {
@@ -59,5 +60,6 @@ namespace Resto.Front.Api.IxteTra
         public string Card { get; set; }
         public Guest Selected { get; set; }
         public List<string> tids { get; set; }
+        public string PosName { get; set; }
     }
 }

@@ -198,6 +198,8 @@ namespace Resto.Front.Api.IxteTra
                     // subscribed only on the main terminal.
                     subscriptions.Push(PluginContext.Notifications.BeforeProceedOrderPayment.Subscribe(BeforeProceedOrderPayment));
                     subscriptions.Push(PluginContext.Notifications.BeforePaymentAdded.Subscribe(BeforePaymentAdded));
+                    // Cheque refunds and cancellations of room payments are handed back to the hotel.
+                    subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
 
                     if (PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal)
                     {

@@ -89,7 +89,7 @@ namespace Resto.Front.Api.IxteTra
                             var creditPayment = chequeTask.CardPayments.FirstOrDefault(p => p.Name == IxteTra.CreditPaymentType?.Name);
                             var depositPayment = chequeTask.CardPayments.FirstOrDefault(p => p.Name == IxteTra.DepositPaymentType?.Name);    
 
-                            if (creditPayment == null || depositPayment == null)
+                            if (creditPayment == null && depositPayment == null)
                             {
                                 return null;
                             }

@@ -376,7 +376,8 @@ namespace Resto.Front.Api.IxteTra
       if (str == null)
         return;
       PluginContext.Log.Info("Past order return\r\n" + str);
-      Ixvinex.Cancel(JsonConvert.DeserializeObject<TravelineExternalData>(str).TransactionId);
+      if (!Ixvinex.Cancel(JsonConvert.DeserializeObject<TravelineExternalData>(str).TransactionId))
+        throw new PaymentActionFailedException("Не удалось провести возврат");
       IxteTra.stornedOrders.Add(orderId);
     }
 
@@ -577,7 +578,7 @@ namespace Resto.Front.Api.IxteTra
         if (!isCredit)
         {
           decimal num2 = data.Selected.roomStays.FirstOrDefault<RoomStay>()?.deposit?.amount ?? 0M;
-          if (tuple.order.ResultSum > (data.Selected.roomStays.FirstOrDefault<RoomStay>()?.deposit?.amount ?? 0M))
+          if (num1 > (data.Selected.roomStays.FirstOrDefault<RoomStay>()?.deposit?.amount ?? 0M))
           {
             PluginContext.Operations.AddWarningMessage(string.Format("Не удалось провести оплату, сумма депозита({0:0.00}) меньше оплачиваемой суммы заказа", (object) num2), "TraveLinePLugin");
             throw new OperationCanceledException(string.Format("Не удалось провести оплату, сумма депозита({0:0.00}) меньше оплачиваемой суммы заказа", (object) num2));

@@ -578,7 +578,10 @@ namespace Resto.Front.Api.IxteTra
             _logger.InfoOrder($"Past order external data: {travelineExternalData}", orderId);
             // The JSON was written by SaveData and holds TransactionId and Sum.
             var d = JsonConvert.DeserializeObject<TravelineExternalData>(travelineExternalData);
-            Ixvinex.Cancel(d.TransactionId);
+            if (!Ixvinex.Cancel(d.TransactionId))
+            {
+                throw new PaymentActionFailedException("Не удалось провести возврат");
+            }
 
             stornedOrders.Add(orderId);
         }
@@ -865,7 +868,7 @@ namespace Resto.Front.Api.IxteTra
                     {
                         //Если оплата через депозит и сумма платежа больше суммы оставшейся для блокирования
                         decimal depositAmount = d.Selected.roomStays?.FirstOrDefault()?.deposit?.amount ?? 0;
-                        if (tuple.order.ResultSum > depositAmount)
+                        if (sum > depositAmount)
                         {
                             PluginContext.Operations.AddWarningMessage($"Не удалось провести оплату, сумма депозита({depositAmount:0.00}) меньше оплачиваемой суммы заказа", "TraveLinePLugin");
                             throw new OperationCanceledException($"Не удалось провести оплату, сумма депозита({depositAmount:0.00}) меньше оплачиваемой суммы заказа");

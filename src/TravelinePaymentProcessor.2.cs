@@ -120,8 +120,8 @@ namespace Resto.Front.Api.IxteTra
                     name = item.Product.Name,
                     payment = new IxteTra.Payment() { amount = itemAmount },
                     serviceKind = "service",
-                    total = new Amount() { amount = item.ResultSum },
-                    vat = Math.Round(((item.ResultSum * (item.TaxPercent ?? 0)) / ((item.TaxPercent ?? 0) + 100)), 2),
+                    total = new Amount() { amount = item.ResultSum + item.AssignedModifiers.Sum(x => x.ResultSum) },
+                    vat = Math.Round((((item.ResultSum + item.AssignedModifiers.Sum(x => x.ResultSum)) * (item.TaxPercent ?? 0)) / ((item.TaxPercent ?? 0) + 100)), 2),
                     vatKind = GetVat(item.TaxPercent)
                 });
             }

@@ -172,16 +172,16 @@ namespace Resto.Front.Api.IxteTra
                 sum -= productSum;
 
                 var orderVatPercent = product.TaxPercent;
-                // Tax contained in the full line price, price × p / (p + 100), ignoring modifiers
-                // and the paid share: 120 at 20 percent gives 20.00; a null percent gives 0.
-                var productSumWithoutTax = Math.Round(product.ResultSum * orderVatPercent.GetValueOrDefault() / (orderVatPercent.GetValueOrDefault() + 100), 2);
+                // Tax contained in the full line price with its modifiers, price × p / (p + 100),
+                // ignoring the paid share: 120 at 20 percent gives 20.00; a null percent gives 0.
+                var productSumWithoutTax = Math.Round((product.ResultSum + product.AssignedModifiers.Sum(x => x.ResultSum)) * orderVatPercent.GetValueOrDefault() / (orderVatPercent.GetValueOrDefault() + 100), 2);
 
                 services.Add(new Service
                 {
                     name = product.Product.Name,
                     payment = new Payment { amount = productSum },
                     serviceKind = "service",
-                    total = new Amount { amount = product.ResultSum },
+                    total = new Amount { amount = product.ResultSum + product.AssignedModifiers.Sum(x => x.ResultSum) },
                     vat = productSumWithoutTax,
                     vatKind = GetVat(product.TaxPercent),
                 });

@@ -115,8 +115,14 @@ public class PluginTests
         Assert.Equal(new[] { "Vat20", "Vat18", "None" }, credit.Select(s => s.vatKind));
         Assert.Equal(16.67m, credit[0].vat);
         // The deposit processor counts the modifiers of a line into its share.
-        Assert.Equal(new[] { 43.33m, 33.33m, 23.34m }, TravelinePaymentProcessor.GetServices(100, order).Select(s => s.payment.amount));
+        var deposit = TravelinePaymentProcessor.GetServices(100, order);
+        Assert.Equal(new[] { 43.33m, 33.33m, 23.34m }, deposit.Select(s => s.payment.amount));
+        // Its total and VAT count them as well.
+        Assert.Equal((130m, 21.67m), (deposit[0].total.amount, deposit[0].vat));
     }
+
+    static void ProceedOrderPayment(Order order) => typeof(IxteTra).GetMethod("BeforeProceedOrderPayment", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+        .Invoke(new IxteTra(), new object[] { ((IOrder)order, (Resto.Front.Api.UI.IViewManager)null, (IOperationService)host) });
 
     static Order PaidInNotificationMode(out IxteTra plugin)
     {
@@ -124,10 +130,11 @@ public class PluginTests
         var order = NewOrder(500, new PaymentItem { Sum = 500, Type = credit });
         SelectGuest(order.Id, "g-2");
         IxteTra.CurrentScreen = new OrderPayScreen { Order = order };
-        typeof(IxteTra).GetMethod("BeforeProceedOrderPayment", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .Invoke(plugin, new object[] { ((IOrder)order, (Resto.Front.Api.UI.IViewManager)null, (IOperationService)host) });
+        ProceedOrderPayment(order);
         return order;
     }
+
+    static PastOrder PastOf(Order order) => new PastOrder { PublicExternalData = new Dictionary<string, string> { ["CashlessTD"] = host.TryGetOrderExternalDataByKey(order, "CashlessTD") } };
 
     [Fact]
     public void ProceedOrderPaymentChargesRoomAndStoresTransaction()
@@ -138,10 +145,15 @@ public class PluginTests
 
         var overDeposit = NewOrder(5000, new PaymentItem { Sum = 5000, Type = deposit });
         SelectGuest(overDeposit.Id, "g-2");
-        var e = Assert.Throws<System.Reflection.TargetInvocationException>(() => typeof(IxteTra).GetMethod("BeforeProceedOrderPayment", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-            .Invoke(new IxteTra(), new object[] { ((IOrder)overDeposit, (Resto.Front.Api.UI.IViewManager)null, (IOperationService)host) }));
+        var e = Assert.Throws<System.Reflection.TargetInvocationException>(() => ProceedOrderPayment(overDeposit));
         Assert.IsType<OperationCanceledException>(e.InnerException);
         Assert.Contains(host.Warnings, w => w.Contains("1000.00"));
+
+        // Only the deposit's own share is held against the deposit, not the whole order.
+        var partly = NewOrder(6000, new PaymentItem { Sum = 5500, Type = new PaymentType { Kind = PaymentTypeKind.Cash } }, new PaymentItem { Sum = 500, Type = deposit });
+        SelectGuest(partly.Id, "g-1");
+        ProceedOrderPayment(partly);
+        Assert.NotNull(host.TryGetOrderExternalDataByKey(partly, "CashlessTD"));
     }
 
     [Fact]
@@ -153,17 +165,27 @@ public class PluginTests
         Assert.Null(new ChequeTaskProcessor().BeforeDoChequeAction(refund, null, new CashRegisterChequeExtensions(), null));
         // Already cancelled by the refund: cancelling again is refused by the hotel.
         Assert.Throws<PaymentActionFailedException>(() => IxteTra.CancelAndReturn(order));
+
+        // A refund of a past order paid with the credit type alone is handed back too.
+        var past = PaidInNotificationMode(out _);
+        host.PastOrders[past.Id] = PastOf(past);
+        new ChequeTaskProcessor().BeforeDoChequeAction(new ChequeTask { OrderId = Guid.NewGuid(), IsRefund = true, CardPayments = { new ChequeCardPayment { Name = credit.Name } } }, null, new CashRegisterChequeExtensions { PastOrderId = past.Id }, null);
+        Assert.Throws<PaymentActionFailedException>(() => IxteTra.CancelAndReturn(past));
     }
 
     [Fact]
     public void PastOrderReturnCancelsOnceAndNeedsTransaction()
     {
         var order = PaidInNotificationMode(out _);
-        var past = new PastOrder { PublicExternalData = new Dictionary<string, string> { ["CashlessTD"] = host.TryGetOrderExternalDataByKey(order, "CashlessTD") } };
-        host.PastOrders[order.Id] = past;
+        host.PastOrders[order.Id] = PastOf(order);
         IxteTra.ReturnPastOrder(order.Id);
         IxteTra.ReturnPastOrder(order.Id);
         Assert.Throws<PaymentActionFailedException>(() => IxteTra.CancelAndReturn(order));
+
+        // The hotel refuses to cancel a transaction twice, and the return fails.
+        var refused = Guid.NewGuid();
+        host.PastOrders[refused] = PastOf(order);
+        Assert.Throws<PaymentActionFailedException>(() => IxteTra.ReturnPastOrder(refused));
 
         var unrecorded = Guid.NewGuid();
         host.PastOrders[unrecorded] = new PastOrder { Payments = new List<IPastOrderPayment> { new PastOrderPayment { PaymentType = credit } } };

@@ -121,11 +121,11 @@ namespace Resto.Front.Api.IxteTra
         };
         PluginContext.Log.Info(("CreditPaymentType " + IxteTra.CreditPaymentType?.Name));
         PluginContext.Log.Info(("DepositPaymentType " + IxteTra.DepositPaymentType?.Name));
-        PluginContext.Notifications.ScreenChanged.Subscribe((IObserver<IScreen>) this);
-        PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(new Action<(IOrder order, Guid[] newOrderIds, IUser user)>(this.OrderSplittedByCashRegisters));
-        PluginContext.Notifications.OrderChanged.Subscribe((IObserver<EntityChangedEventArgs<IOrder>>) this);
-        PluginContext.Operations.AddButtonToPaymentScreen("Добавить гостя", false, true, (Action<(IOrder, IOperationService, IViewManager, (Guid, string, bool, string))>) (x => this.AddGuest(x.Item1)), this.icon);
-        PluginContext.Operations.AddButtonToOrderEditScreen("Добавить гостя", (Action<(IOrder, IOperationService, IViewManager)>) (x => this.AddGuest(x.Item1)), this.icon);
+        this.subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe((IObserver<IScreen>) this));
+        this.subscriptions.Push(PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(new Action<(IOrder order, Guid[] newOrderIds, IUser user)>(this.OrderSplittedByCashRegisters)));
+        this.subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe((IObserver<EntityChangedEventArgs<IOrder>>) this));
+        this.subscriptions.Push(PluginContext.Operations.AddButtonToPaymentScreen("Добавить гостя", false, true, (Action<(IOrder, IOperationService, IViewManager, (Guid, string, bool, string))>) (x => this.AddGuest(x.Item1)), this.icon));
+        this.subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("Добавить гостя", (Action<(IOrder, IOperationService, IViewManager)>) (x => this.AddGuest(x.Item1)), this.icon));
         Task.Run((Action) (() =>
         {
           foreach (IxteTra.ExternalDataDto externalDataDto in IxteTra.CreateOrderExternalData.GetConsumingEnumerable())
@@ -192,7 +192,7 @@ namespace Resto.Front.Api.IxteTra
           string storedData = os.TryGetOrderExternalDataByKey(PluginContext.Operations.GetOrderById(order.Id), key);
           string str = JsonConvert.SerializeObject(storedData);
           PluginContext.Log.Info("AddOrderExternalData\r\n" + str);
-          if (storedData == str)
+          if (storedData == extrnalData.Value)
           {
             PluginContext.Log.Info($"External datas for order '{order.Id}' are equal");
             flag = true;
@@ -393,6 +393,7 @@ namespace Resto.Front.Api.IxteTra
       {
         PluginContext.Log.Info("Возврат оплат");
         IxteTra.CancelAndReturn(tuple.order);
+        return;
       }
       if (!tuple.order.Payments.Any<IPaymentItem>((Func<IPaymentItem, bool>) (p =>
       {

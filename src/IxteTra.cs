@@ -215,13 +215,13 @@ namespace Resto.Front.Api.IxteTra
                 _logger.Info($"CreditPaymentType {CreditPaymentType?.Name}");
                 _logger.Info($"DepositPaymentType {DepositPaymentType?.Name}");
 
-                PluginContext.Notifications.ScreenChanged.Subscribe(this);
-                PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(OrderSplittedByCashRegisters);
-                PluginContext.Notifications.OrderChanged.Subscribe(this);
+                subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
+                subscriptions.Push(PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(OrderSplittedByCashRegisters));
+                subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe(this));
 
                 // Both buttons open AddGuest for the order on the current screen.
-                PluginContext.Operations.AddButtonToPaymentScreen("Добавить гостя", false, true, (x) => AddGuest(x.Item1), icon);
-                PluginContext.Operations.AddButtonToOrderEditScreen("Добавить гостя", (x) => AddGuest(x.Item1), icon);
+                subscriptions.Push(PluginContext.Operations.AddButtonToPaymentScreen("Добавить гостя", false, true, (x) => AddGuest(x.Item1), icon));
+                subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("Добавить гостя", (x) => AddGuest(x.Item1), icon));
 
                 // Background consumer of CreateOrderExternalData; GetConsumingEnumerable blocks
                 // until an item is available, so this task waits rather than spins.
@@ -312,7 +312,7 @@ namespace Resto.Front.Api.IxteTra
                     var qqq = JsonConvert.SerializeObject(serializedValueExists);
                     _logger.InfoOrder($"AddOrderExternalData: {qqq}", order);
 
-                    if (serializedValueExists == qqq)
+                    if (serializedValueExists == extrnalData.Value)
                     {
                         _logger.InfoOrder($"External datas are equal", order);
                         exitFromLoop = true;
@@ -604,7 +604,7 @@ namespace Resto.Front.Api.IxteTra
                 CancelAndReturn(tuple.order);
             }
 
-            if (tuple.order.Payments.Any(p => p.Type.Id == DepositPaymentType?.Id))
+            else if (tuple.order.Payments.Any(p => p.Type.Id == DepositPaymentType?.Id))
             {
                 tuple.order.Payments.Where(p => p.Type.Id == DepositPaymentType?.Id).Sum(p => p.Sum);
 

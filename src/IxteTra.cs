@@ -246,8 +246,8 @@ namespace Resto.Front.Api.IxteTra
 
                                 // The terminal id is written once; an existing
                                 // "createOrderTerminal" entry is kept as it is.
-                                var ee = order.TryGetOrderExternalDataByKey("createOrderTerminal");
-                                if (ee == null)
+                                var createOrderTerminal = order.TryGetOrderExternalDataByKey("createOrderTerminal");
+                                if (createOrderTerminal == null)
                                 {
                                     // Records the order's LastChangedTerminalId under
                                     // "createOrderTerminal".
@@ -307,12 +307,10 @@ namespace Resto.Front.Api.IxteTra
                 }
                 catch (EntityModifiedException em)
                 {
-                    var orderTmp = PluginContext.Operations.GetOrderById(order.Id);
-                    var serializedValueExists = os.TryGetOrderExternalDataByKey(PluginContext.Operations.GetOrderById(order.Id), key);
-                    var qqq = JsonConvert.SerializeObject(serializedValueExists);
-                    _logger.InfoOrder($"AddOrderExternalData: {qqq}", order);
+                    var storedData = os.TryGetOrderExternalDataByKey(PluginContext.Operations.GetOrderById(order.Id), key);
+                    _logger.InfoOrder($"AddOrderExternalData: {JsonConvert.SerializeObject(storedData)}", order);
 
-                    if (serializedValueExists == extrnalData.Value)
+                    if (storedData == extrnalData.Value)
                     {
                         _logger.InfoOrder($"External datas are equal", order);
                         exitFromLoop = true;
@@ -395,8 +393,6 @@ namespace Resto.Front.Api.IxteTra
         /// </summary>
         public static string GetPosName(Guid order)
         {
-            string res = null;
-
             try
             {
                 if (!(PluginContext.Operations.GetOrderById(order).Status == OrderStatus.New || PluginContext.Operations.GetOrderById(order).Status == OrderStatus.Bill))
@@ -411,7 +407,7 @@ namespace Resto.Front.Api.IxteTra
                 _logger.ErrorOrder("Error on get POS name", order, e);
             }
 
-            return res;
+            return null;
         }
 
         /// <summary>
@@ -426,16 +422,16 @@ namespace Resto.Front.Api.IxteTra
 
             if (d != null)
             {
-                Application.Current.Dispatcher.Invoke(new Action(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     var window = new MemberScreen(d);
                     window.ShowDialog();
-                }));
+                });
 
                 return;
             }
 
-            Application.Current.Dispatcher.Invoke(new Action(() =>
+            Application.Current.Dispatcher.Invoke(() =>
             {
                 var window = new ChooseButton();
                 window.ShowDialog();
@@ -460,7 +456,7 @@ namespace Resto.Front.Api.IxteTra
                         memberScreen.ShowDialog();
                     }
                 }
-            }));
+            });
         }
 
         /// <summary>
@@ -596,8 +592,6 @@ namespace Resto.Front.Api.IxteTra
 
             if (tuple.order.Payments.Any(p => p.Type.Id == CreditPaymentType?.Id))
             {
-                tuple.order.Payments.Where(p => p.Type.Id == CreditPaymentType?.Id).Sum(p => p.Sum);
-
                 _logger.InfoOrder("Возврат оплат", tuple.order);
 
                 //отменяем и возвращаем оплаты
@@ -606,8 +600,6 @@ namespace Resto.Front.Api.IxteTra
 
             else if (tuple.order.Payments.Any(p => p.Type.Id == DepositPaymentType?.Id))
             {
-                tuple.order.Payments.Where(p => p.Type.Id == DepositPaymentType?.Id).Sum(p => p.Sum);
-
                 _logger.InfoOrder("Возврат оплат", tuple.order);
 
                 //отменяем и возвращаем оплаты
@@ -631,8 +623,7 @@ namespace Resto.Front.Api.IxteTra
                     return;
                 }
 
-                var res = Ixvinex.Cancel(GetTId(order));
-                if (!res)
+                if (!Ixvinex.Cancel(GetTId(order)))
                 {
                     // A refused cancellation from the hotel becomes a failure the caller must
                     // handle.
@@ -720,7 +711,7 @@ namespace Resto.Front.Api.IxteTra
 
                 var posName = GetPosName(tuple.Order.Id);
 
-                Application.Current.Dispatcher.Invoke(new Action(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     // Any earlier entry is dropped, so a new room or guest choice fully replaces
                     // it; data keeps every guest in the room while Selected is the picked one.
@@ -741,7 +732,7 @@ namespace Resto.Front.Api.IxteTra
                     Storage.AddData(d);
                     Storage.SelectGuest(tuple.Order.Id, guests.First());
                     Storage.Save();
-                }));
+                });
 
                 if (d == null)
                 {
@@ -774,9 +765,9 @@ namespace Resto.Front.Api.IxteTra
             try
             {
                 Reservation window = null;
-                var viewModel = new ReservationViewModel(roomNumber, guests.ConvertAll(g => { var tmp = new ReservationItem(); tmp.Name = $"{g.firstName} {g.lastName} {g.middleName}"; tmp.Id = g.id; return tmp; }));
+                var viewModel = new ReservationViewModel(roomNumber, guests.ConvertAll(g => new ReservationItem { Name = $"{g.firstName} {g.lastName} {g.middleName}", Id = g.id }));
 
-                Application.Current.Dispatcher.Invoke(new Action(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     window = new Reservation(vm, viewModel);
                     window.ShowDialog();
@@ -785,7 +776,7 @@ namespace Resto.Front.Api.IxteTra
                     {
                         throw new TravelineCancelException("Выбор гостя отменён пользователем.");
                     }
-                }));
+                });
 
                 return guests.Where(g => g.id == window.GuestId).ToList();
             }
@@ -830,12 +821,12 @@ namespace Resto.Front.Api.IxteTra
 
                 var isFastFoodOrder = tuple.order.IsFastFoodOrder;
                 var isFiscalized = tuple.order.IsFiscalizedBeforePayment;
-                var isFiskalizedPayment = tuple.order.Payments.Any(p => (p.Type.Id == CreditPaymentType?.Id && (CreditPaymentType?.PrintCheque ?? false)) ||
+                var isFiscalizedPayment = tuple.order.Payments.Any(p => (p.Type.Id == CreditPaymentType?.Id && (CreditPaymentType?.PrintCheque ?? false)) ||
                                                                         (p.Type.Id == DepositPaymentType?.Id && (DepositPaymentType?.PrintCheque ?? false)));
                 // True when the order was not fiscalised before payment and neither room payment
                 // type prints a cheque.
-                var shouldntFicalized = !isFiscalized && !isFiskalizedPayment;
-                _logger.InfoOrder($"isFiscalized = {isFiscalized} isFiskalizedPayment={isFiskalizedPayment} shouldntFicalized {shouldntFicalized}", tuple.order);
+                var shouldntFiscalize = !isFiscalized && !isFiscalizedPayment;
+                _logger.InfoOrder($"isFiscalized = {isFiscalized} isFiskalizedPayment={isFiscalizedPayment} shouldntFicalized {shouldntFiscalize}", tuple.order);
                 var currentScreen = CurrentScreen;
                 // Fast-food orders qualify on the edit or pay screen when cheque printing before
                 // payment is off, or when it is on and the order is already fiscalised.
@@ -846,13 +837,13 @@ namespace Resto.Front.Api.IxteTra
                 var canPayWithFiscalization = !isFastFoodOrder & print & isFiscalized &&
                                               (currentScreen is ISectionSchemaScreen || currentScreen is IOrderPayScreen);
                 var canPayWithoutFiscalization = !print && currentScreen is IOrdersByTablesScreen;
-                var screenName = currentScreen.GetType();
-                _logger.InfoOrder($"Screen: {screenName.Name} canPayFastFoodOrder = {canPayFastFoodOrder} canPayWithFiscalization = {canPayWithFiscalization} canPayWithoutFiscalization = {canPayWithoutFiscalization}", tuple.order);
+                var screenType = currentScreen.GetType();
+                _logger.InfoOrder($"Screen: {screenType.Name} canPayFastFoodOrder = {canPayFastFoodOrder} canPayWithFiscalization = {canPayWithFiscalization} canPayWithoutFiscalization = {canPayWithoutFiscalization}", tuple.order);
 
                 // Example: a table order with print on, already fiscalised, on the pay screen
                 // passes through canPayWithFiscalization. The same order not yet fiscalised, paid
                 // with a cheque-printing room type, is not charged here.
-                if (shouldntFicalized || canPayFastFoodOrder || canPayWithFiscalization)
+                if (shouldntFiscalize || canPayFastFoodOrder || canPayWithFiscalization)
                 {
                     var d = Storage.GetData(tuple.order.Id);
 
@@ -922,13 +913,13 @@ namespace Resto.Front.Api.IxteTra
             var total = order.ResultSum;
             // Ratio of the paid sum to the order total, not a percentage; a ResultSum of zero
             // makes decimal division throw DivideByZeroException.
-            decimal onePercent = sum / total;
+            decimal multiplierForLine = sum / total;
             var result = new List<Service>();
 
-            foreach (var item in order.Items.Where(a => a is IOrderProductItem).Select(a => a as IOrderProductItem).Where(a => !a.Deleted))
+            foreach (var item in order.Items.OfType<IOrderProductItem>().Where(a => !a.Deleted))
             {
                 // Running remainder: whatever is left after subtracting each rounded share.
-                decimal partOfSum = Math.Round(item.ResultSum * onePercent, 2);
+                decimal partOfSum = Math.Round(item.ResultSum * multiplierForLine, 2);
                 sum -= partOfSum;
 
                 result.Add(new Service()
@@ -1006,7 +997,7 @@ namespace Resto.Front.Api.IxteTra
             CurrentScreen = screen;
             try
             {
-                Application.Current.Dispatcher.Invoke(new Action(() =>
+                Application.Current.Dispatcher.Invoke(() =>
                 {
                     if (screen is IOrderEditScreen)
                     {
@@ -1016,7 +1007,7 @@ namespace Resto.Front.Api.IxteTra
                     {
                         _logger.Info("Hide");
                     }
-                }));
+                });
             }
             catch (Exception e)
             {
@@ -1061,16 +1052,16 @@ namespace Resto.Front.Api.IxteTra
 
                         // Payments whose type is not one of the plugin's own types in the current
                         // mode.
-                        var evilPayments = order.Payments.Where(p => !_validPaymentsTypeIds.Contains(p.Type.Id));
+                        var otherPayments = order.Payments.Where(p => !_validPaymentsTypeIds.Contains(p.Type.Id));
 
-                        if (!evilPayments.Any())
+                        if (!otherPayments.Any())
                         {
                             return;
                         }
 
                         _logger.InfoOrder("Попали сюда потому что есть оплата другой валютой", args.Entity);
 
-                        ProcessPaymentsForOrder(args.Entity.Id, evilPayments);
+                        ProcessPaymentsForOrder(args.Entity.Id, otherPayments);
                     }
                 }
             }

@@ -43,7 +43,7 @@ namespace Resto.Front.Api.IxteTra.Windows
             return data.FirstOrDefault(a => a.orderId == OrderId);
         }
 
-        internal static void RemoveAllata()
+        internal static void RemoveAllData()
         {
             data = new List<HotelData>();
         }

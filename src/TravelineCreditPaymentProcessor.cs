@@ -65,18 +65,18 @@ namespace Resto.Front.Api.IxteTra
                         // data null and ends in the failure below.
                         if (window.State == StateType.ClientFound)
                         {
-                            var res = window.guests;
+                            var guests = window.guests;
 
-                            if (res != null && res.Count > 0)
+                            if (guests != null && guests.Count > 0)
                             {
-                                data = new Windows.HotelData { orderId = orderId, data = res };
+                                data = new Windows.HotelData { orderId = orderId, data = guests };
 
                                 // Saved before MemberScreen is shown, and that screen works on the
                                 // same HotelData object.
                                 Windows.Storage.AddData(data);
 
-                                var window2 = new MemberScreen(data);
-                                window2.ShowDialog();
+                                var memberScreen = new MemberScreen(data);
+                                memberScreen.ShowDialog();
                             }
                         }
                     });
@@ -154,12 +154,12 @@ namespace Resto.Front.Api.IxteTra
         /// </summary>
         public static List<Service> GetServices(decimal sum, IOrder order)
         {
-            decimal allOrderLine = order.ResultSum;
+            decimal orderSum = order.ResultSum;
             // Throws DivideByZeroException when the order ResultSum is zero.
-            decimal multiplierForLine = sum / allOrderLine;
+            decimal multiplierForLine = sum / orderSum;
             List<Service> services = new List<Service>();
 
-            var products = order.Items.Where(a => a is IOrderProductItem).Select(a => a as IOrderProductItem).Where(a => !a.Deleted);
+            var products = order.Items.OfType<IOrderProductItem>().Where(a => !a.Deleted);
 
             foreach(var product in products)
             {
@@ -170,10 +170,10 @@ namespace Resto.Front.Api.IxteTra
 
                 sum -= productSum;
 
-                var orderVatPercent = product.TaxPercent;
+                var vatPercent = product.TaxPercent;
                 // VAT contained in the full line price, price × p / (p + 100): 110 at 10 percent
                 // gives 10.00; a null percent yields 0.
-                var productSumWithoutTax = Math.Round(product.ResultSum * orderVatPercent.GetValueOrDefault() / (orderVatPercent.GetValueOrDefault() + 100), 2);
+                var productVat = Math.Round(product.ResultSum * vatPercent.GetValueOrDefault() / (vatPercent.GetValueOrDefault() + 100), 2);
 
                 services.Add(new Service
                 {
@@ -181,7 +181,7 @@ namespace Resto.Front.Api.IxteTra
                     payment = new Payment { amount = productSum},
                     serviceKind = "service",
                     total = new Amount { amount = product.ResultSum },
-                    vat = productSumWithoutTax,
+                    vat = productVat,
                     vatKind = GetVat(product.TaxPercent),
                 });
             }

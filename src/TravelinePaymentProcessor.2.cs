@@ -111,7 +111,7 @@ namespace Resto.Front.Api.IxteTra
             var orderSum = order.ResultSum;
             var coeff = sum / orderSum;
             List<Service> services = new List<Service>();
-            foreach (var item in order.Items.Where(a => a is IOrderProductItem).Select(a => a as IOrderProductItem).Where(a => !a.Deleted))
+            foreach (var item in order.Items.OfType<IOrderProductItem>().Where(a => !a.Deleted))
             {
                 var itemAmount = Math.Round((item.ResultSum + item.AssignedModifiers.Sum(x => x.ResultSum)) * coeff, 2);
                 sum -= itemAmount;

@@ -65,18 +65,18 @@ namespace Resto.Front.Api.IxteTra
                         // of closing the dialog leaves data null.
                         if (window.State == StateType.ClientFound)
                         {
-                            var res = window.guests;
+                            var guests = window.guests;
 
-                            if (res != null && res.Count > 0)
+                            if (guests != null && guests.Count > 0)
                             {
-                                data = new Windows.HotelData { orderId = orderId, data = res };
+                                data = new Windows.HotelData { orderId = orderId, data = guests };
 
                                 // Storing happens before MemberScreen is shown, and that screen is
                                 // given the same HotelData object.
                                 Windows.Storage.AddData(data);
 
-                                var window2 = new MemberScreen(data);
-                                window2.ShowDialog();
+                                var memberScreen = new MemberScreen(data);
+                                memberScreen.ShowDialog();
                             }
                         }
                     });
@@ -155,13 +155,13 @@ namespace Resto.Front.Api.IxteTra
         /// </summary>
         public static List<Service> GetServices(decimal sum, IOrder order)
         {
-            decimal allOrderLine = order.ResultSum;
+            decimal orderSum = order.ResultSum;
             // Throws DivideByZeroException when the order ResultSum is zero.
-            decimal multiplierForLine = sum / allOrderLine;
+            decimal multiplierForLine = sum / orderSum;
             List<Service> services = new List<Service>();
 
             // Non-product items and deleted products get no service entry.
-            var products = order.Items.Where(a => a is IOrderProductItem).Select(a => a as IOrderProductItem).Where(a => !a.Deleted);
+            var products = order.Items.OfType<IOrderProductItem>().Where(a => !a.Deleted);
 
             foreach (var product in products)
             {
@@ -171,10 +171,10 @@ namespace Resto.Front.Api.IxteTra
 
                 sum -= productSum;
 
-                var orderVatPercent = product.TaxPercent;
+                var vatPercent = product.TaxPercent;
                 // Tax contained in the full line price with its modifiers, price × p / (p + 100),
                 // ignoring the paid share: 120 at 20 percent gives 20.00; a null percent gives 0.
-                var productSumWithoutTax = Math.Round((product.ResultSum + product.AssignedModifiers.Sum(x => x.ResultSum)) * orderVatPercent.GetValueOrDefault() / (orderVatPercent.GetValueOrDefault() + 100), 2);
+                var productVat = Math.Round((product.ResultSum + product.AssignedModifiers.Sum(x => x.ResultSum)) * vatPercent.GetValueOrDefault() / (vatPercent.GetValueOrDefault() + 100), 2);
 
                 services.Add(new Service
                 {
@@ -182,7 +182,7 @@ namespace Resto.Front.Api.IxteTra
                     payment = new Payment { amount = productSum },
                     serviceKind = "service",
                     total = new Amount { amount = product.ResultSum + product.AssignedModifiers.Sum(x => x.ResultSum) },
-                    vat = productSumWithoutTax,
+                    vat = productVat,
                     vatKind = GetVat(product.TaxPercent),
                 });
             }

@@ -38,7 +38,7 @@ namespace Resto.Front.Api.IxteTra
     {
       get
       {
-        if (IxteTra._paymentType == (IPaymentType) null)
+        if (IxteTra._paymentType == null)
           IxteTra._paymentType = PluginContext.Operations.GetActivePaymentTypes(IxteTra.processor.PaymentSystemKey).FirstOrDefault<IPaymentType>();
         return IxteTra._paymentType;
       }
@@ -47,7 +47,7 @@ namespace Resto.Front.Api.IxteTra
     {
       get
       {
-        if (IxteTra._paymentType2 == (IPaymentType) null)
+        if (IxteTra._paymentType2 == null)
           IxteTra._paymentType2 = PluginContext.Operations.GetActivePaymentTypes(IxteTra.processor2.PaymentSystemKey).FirstOrDefault<IPaymentType>();
         return IxteTra._paymentType2;
       }
@@ -56,8 +56,8 @@ namespace Resto.Front.Api.IxteTra
     {
       get
       {
-        if (IxteTra._creditPaymentType == (IPaymentType) null)
-          IxteTra._creditPaymentType = PluginContext.Operations.GetPaymentTypes().FirstOrDefault<IPaymentType>((Func<IPaymentType, bool>) (x => x.Kind == PaymentTypeKind.Credit && x.Name == Settings.Default.credit_payment_key));
+        if (IxteTra._creditPaymentType == null)
+          IxteTra._creditPaymentType = PluginContext.Operations.GetPaymentTypes().FirstOrDefault<IPaymentType>(x => x.Kind == PaymentTypeKind.Credit && x.Name == Settings.Default.credit_payment_key);
         return IxteTra._creditPaymentType;
       }
     }
@@ -65,8 +65,8 @@ namespace Resto.Front.Api.IxteTra
     {
       get
       {
-        if (IxteTra._depositPaymentType == (IPaymentType) null)
-          IxteTra._depositPaymentType = PluginContext.Operations.GetPaymentTypes().FirstOrDefault<IPaymentType>((Func<IPaymentType, bool>) (x => x.Kind == PaymentTypeKind.Credit && x.Name == Settings.Default.deposit_payment_key));
+        if (IxteTra._depositPaymentType == null)
+          IxteTra._depositPaymentType = PluginContext.Operations.GetPaymentTypes().FirstOrDefault<IPaymentType>(x => x.Kind == PaymentTypeKind.Credit && x.Name == Settings.Default.deposit_payment_key);
         return IxteTra._depositPaymentType;
       }
     }
@@ -100,15 +100,15 @@ namespace Resto.Front.Api.IxteTra
         {
           IxteTra.processor = new TravelinePaymentProcessor();
           IxteTra.processor2 = new TravelineCreditPaymentProcessor();
-          this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem((IPaymentProcessor)IxteTra.processor));
-          this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem((IPaymentProcessor)IxteTra.processor2));
+          this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(IxteTra.processor));
+          this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(IxteTra.processor2));
         }
         else
         {
-          this.subscriptions.Push(PluginContext.Notifications.BeforeProceedOrderPayment.Subscribe(new Action<(IOrder order, IViewManager viewManager, IOperationService operationService)>(this.BeforeProceedOrderPayment)));
-          this.subscriptions.Push(PluginContext.Notifications.BeforePaymentAdded.Subscribe(new Action<(IPaymentItem payment, IOrder order, IViewManager viewManager)>(this.BeforePaymentAdded)));
+          this.subscriptions.Push(PluginContext.Notifications.BeforeProceedOrderPayment.Subscribe(this.BeforeProceedOrderPayment));
+          this.subscriptions.Push(PluginContext.Notifications.BeforePaymentAdded.Subscribe(this.BeforePaymentAdded));
           if (PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal)
-            this.subscriptions.Push(PluginContext.Notifications.OrderStorned.Subscribe(new Action<(IOrder order, Guid terminalId, IUser user)>(this.OrderStorned)));
+            this.subscriptions.Push(PluginContext.Notifications.OrderStorned.Subscribe(this.OrderStorned));
         }
         this._validPaymentsTypeIds = IxteTra.use_fz54 ? new Guid?[2]
         {
@@ -121,32 +121,24 @@ namespace Resto.Front.Api.IxteTra
         };
         PluginContext.Log.Info(("CreditPaymentType " + IxteTra.CreditPaymentType?.Name));
         PluginContext.Log.Info(("DepositPaymentType " + IxteTra.DepositPaymentType?.Name));
-        this.subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe((IObserver<IScreen>) this));
-        this.subscriptions.Push(PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(new Action<(IOrder order, Guid[] newOrderIds, IUser user)>(this.OrderSplittedByCashRegisters)));
-        this.subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe((IObserver<EntityChangedEventArgs<IOrder>>) this));
-        this.subscriptions.Push(PluginContext.Operations.AddButtonToPaymentScreen("Добавить гостя", false, true, (Action<(IOrder, IOperationService, IViewManager, (Guid, string, bool, string))>) (x => this.AddGuest(x.Item1)), this.icon));
-        this.subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("Добавить гостя", (Action<(IOrder, IOperationService, IViewManager)>) (x => this.AddGuest(x.Item1)), this.icon));
-        Task.Run((Action) (() =>
+        this.subscriptions.Push(PluginContext.Notifications.ScreenChanged.Subscribe(this));
+        this.subscriptions.Push(PluginContext.Notifications.OrderSplittedByCashRegisters.Subscribe(this.OrderSplittedByCashRegisters));
+        this.subscriptions.Push(PluginContext.Notifications.OrderChanged.Subscribe(this));
+        this.subscriptions.Push(PluginContext.Operations.AddButtonToPaymentScreen("Добавить гостя", false, true, x => this.AddGuest(x.Item1), this.icon));
+        this.subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("Добавить гостя", x => this.AddGuest(x.Item1), this.icon));
+        Task.Run(() =>
         {
           foreach (IxteTra.ExternalDataDto externalDataDto in IxteTra.CreateOrderExternalData.GetConsumingEnumerable())
           {
             try
             {
-              Guid? id = (IxteTra.CurrentScreen as IScreenWithOrder)?.Order?.Id;
-              Guid orderId = externalDataDto.OrderId;
-              if (!(id.GetValueOrDefault() == orderId & id.HasValue))
+              if ((IxteTra.CurrentScreen as IScreenWithOrder)?.Order?.Id != externalDataDto.OrderId)
               {
                 IOrder orderById = PluginContext.Operations.GetOrderById(externalDataDto.OrderId);
                 if (!orderById.CloseTime.HasValue && orderById.Status != OrderStatus.Deleted)
                 {
                   if (orderById.TryGetOrderExternalDataByKey("createOrderTerminal") == null)
-                  {
-                    IOrder order = orderById;
-                    orderId = orderById.LastChangedTerminalId;
-                    string externalDataKey = "createOrderTerminal";
-                    ExternalDataItem extrnalData = new ExternalDataItem(orderId.ToString(), true);
-                    this.TryAddExternalData(order, externalDataKey, extrnalData, PluginContext.Operations);
-                  }
+                    this.TryAddExternalData(orderById, "createOrderTerminal", new ExternalDataItem(orderById.LastChangedTerminalId.ToString(), true), PluginContext.Operations);
                 }
               }
               else
@@ -165,7 +157,7 @@ namespace Resto.Front.Api.IxteTra
               PluginContext.Log.Error(ex.ToString());
             }
           }
-        }));
+        });
       }
       catch (Exception ex)
       {
@@ -178,8 +170,8 @@ namespace Resto.Front.Api.IxteTra
 
     private void TryAddExternalData(IOrder order, string key, ExternalDataItem extrnalData, IOperationService os)
     {
-      int num = 5;
-      bool flag = false;
+      int maxRetries = 5;
+      bool exitFromLoop = false;
       do
       {
         try
@@ -188,24 +180,22 @@ namespace Resto.Front.Api.IxteTra
         }
         catch (EntityModifiedException ex1)
         {
-          PluginContext.Operations.GetOrderById(order.Id);
           string storedData = os.TryGetOrderExternalDataByKey(PluginContext.Operations.GetOrderById(order.Id), key);
-          string str = JsonConvert.SerializeObject(storedData);
-          PluginContext.Log.Info("AddOrderExternalData\r\n" + str);
+          PluginContext.Log.Info("AddOrderExternalData\r\n" + JsonConvert.SerializeObject(storedData));
           if (storedData == extrnalData.Value)
           {
             PluginContext.Log.Info($"External datas for order '{order.Id}' are equal");
-            flag = true;
+            exitFromLoop = true;
             break;
           }
-          --num;
-          if (num <= 0)
+          --maxRetries;
+          if (maxRetries <= 0)
           {
             PluginContext.Log.Error(ex1.ToString());
-            flag = true;
+            exitFromLoop = true;
             break;
           }
-          PluginContext.Log.Info($"Add external data to order '{order.Id}' (Revision: {order.Revision}) failed. Tries remain {num}/{5}");
+          PluginContext.Log.Info($"Add external data to order '{order.Id}' (Revision: {order.Revision}) failed. Tries remain {maxRetries}/{5}");
           Thread.Sleep(100);
           continue;
         }
@@ -217,11 +207,11 @@ namespace Resto.Front.Api.IxteTra
         catch (Exception ex)
         {
           PluginContext.Log.Error(ex.ToString());
-          flag = true;
+          exitFromLoop = true;
         }
         break;
       }
-      while (!flag);
+      while (!exitFromLoop);
     }
 
     private void OrderSplittedByCashRegisters((IOrder order, Guid[] newOrderIds, IUser user) tuple)
@@ -247,18 +237,17 @@ namespace Resto.Front.Api.IxteTra
 
     public static string GetPosName(Guid order)
     {
-      string shortName = (string) null;
       try
       {
         if (PluginContext.Operations.GetOrderById(order).Status != OrderStatus.New && PluginContext.Operations.GetOrderById(order).Status != OrderStatus.Bill)
-          return (string) null;
+          return null;
         return PluginContext.Operations.NeedToSplitOrderBeforePayment(PluginContext.Operations.GetOrderById(order)).PointOfSale?.Name;
       }
       catch (Exception ex)
       {
         PluginContext.Log.Error(ex.ToString());
       }
-      return shortName;
+      return null;
     }
 
     private void AddGuest(IOrder order)
@@ -266,14 +255,14 @@ namespace Resto.Front.Api.IxteTra
       HotelData data = Storage.GetData(order.Id);
       if (data != null)
       {
-        Application.Current.Dispatcher.Invoke((Action) (() =>
+        Application.Current.Dispatcher.Invoke(() =>
         {
           new MemberScreen(data).ShowDialog();
-        }));
+        });
       }
       else
       {
-        Application.Current.Dispatcher.Invoke((Action) (() =>
+        Application.Current.Dispatcher.Invoke(() =>
         {
           ChooseButton chooseButton = new ChooseButton();
           chooseButton.ShowDialog();
@@ -291,7 +280,7 @@ namespace Resto.Front.Api.IxteTra
           Storage.SelectGuest(order.Id, guests.First<Guest>());
           Storage.Save();
           new MemberScreen(hotelData).ShowDialog();
-        }));
+        });
       }
     }
 
@@ -302,9 +291,9 @@ namespace Resto.Front.Api.IxteTra
         PluginContext.Log.Info("ProcessPaymentsForOrder");
         IOrder order = PluginContext.Operations.TryGetOrderById(orderId);
         HotelData data = Storage.GetData(orderId);
-        List<string> stringList = new List<string>();
-        decimal num = order.Payments.Sum<IPaymentItem>((Func<IPaymentItem, Decimal>) (p => p.Sum)) - order.ResultSum;
-        PluginContext.Log.Info("charge " + num.ToString());
+        List<string> tids = new List<string>();
+        decimal charge = order.Payments.Sum<IPaymentItem>(p => p.Sum) - order.ResultSum;
+        PluginContext.Log.Info("charge " + charge.ToString());
         if (data != null && data.tids != null && data.tids.Count == processedPayments.Count<IPaymentItem>())
           return;
         if (data == null)
@@ -313,7 +302,7 @@ namespace Resto.Front.Api.IxteTra
           data = new HotelData()
           {
             orderId = order.Id,
-            tids = stringList
+            tids = tids
           };
           Storage.AddData(data);
           Storage.Save();
@@ -323,35 +312,16 @@ namespace Resto.Front.Api.IxteTra
           PluginContext.Log.Info("paymentType name " + processedPayment.Type.Name);
           decimal sum = processedPayment.Sum;
           if (processedPayment.Type.Kind == PaymentTypeKind.Cash)
-            sum -= num;
-          PaymentRequest paymentRequest1 = new PaymentRequest();
-          paymentRequest1.guestId = data != null ? data.Selected?.id : null;
-          paymentRequest1.paymentMethod = processedPayment.Type.Kind == PaymentTypeKind.Cash ? "Cash" : "Card";
-          PaymentRequest paymentRequest2 = paymentRequest1;
-          string str2;
-          if (data == null)
-          {
-            str2 = (string) null;
-          }
-          else
-          {
-            Guest selected = data.Selected;
-            if (selected == null)
-            {
-              str2 = (string) null;
-            }
-            else
-            {
-              RoomStay roomStay = ((IEnumerable<RoomStay>) selected.roomStays).FirstOrDefault<RoomStay>();
-              str2 = roomStay != null ? roomStay.id : (string) null;
-            }
-          }
-          paymentRequest2.roomStayId = str2;
-          paymentRequest1.services = TravelinePaymentProcessor.GetServices(sum, order);
-          PaymentResponse paymentResponse = Ixvinex.Payment(paymentRequest1);
-          stringList.Add(paymentResponse.transactionId);
+            sum -= charge;
+          PaymentRequest paymentRequest = new PaymentRequest();
+          paymentRequest.guestId = data?.Selected?.id;
+          paymentRequest.paymentMethod = processedPayment.Type.Kind == PaymentTypeKind.Cash ? "Cash" : "Card";
+          paymentRequest.roomStayId = data?.Selected?.roomStays.FirstOrDefault<RoomStay>()?.id;
+          paymentRequest.services = TravelinePaymentProcessor.GetServices(sum, order);
+          PaymentResponse paymentResponse = Ixvinex.Payment(paymentRequest);
+          tids.Add(paymentResponse.transactionId);
         }
-        data.tids = stringList;
+        data.tids = tids;
         Storage.Save();
       }
       catch (Exception ex)
@@ -366,17 +336,17 @@ namespace Resto.Front.Api.IxteTra
       if (IxteTra.stornedOrders.Contains(orderId))
         return;
       PastOrder pastOrder = PluginContext.Operations.GetPastOrder(orderId);
-      string str = pastOrder.PublicExternalData.ContainsKey("CashlessTD") ? pastOrder.PublicExternalData["CashlessTD"] : (string) null;
-      if (str == null && pastOrder.Payments.Any<PastOrderPayment>((Func<PastOrderPayment, bool>) (x =>
+      string travelineExternalData = pastOrder.PublicExternalData.ContainsKey("CashlessTD") ? pastOrder.PublicExternalData["CashlessTD"] : null;
+      if (travelineExternalData == null && pastOrder.Payments.Any<PastOrderPayment>(x =>
       {
         Guid id = x.PaymentType.Id;
         return id == IxteTra.CreditPaymentType?.Id || id == IxteTra.DepositPaymentType?.Id;
-      })))
+      }))
         throw new PaymentActionFailedException("ERROR");
-      if (str == null)
+      if (travelineExternalData == null)
         return;
-      PluginContext.Log.Info("Past order return\r\n" + str);
-      if (!Ixvinex.Cancel(JsonConvert.DeserializeObject<TravelineExternalData>(str).TransactionId))
+      PluginContext.Log.Info("Past order return\r\n" + travelineExternalData);
+      if (!Ixvinex.Cancel(JsonConvert.DeserializeObject<TravelineExternalData>(travelineExternalData).TransactionId))
         throw new PaymentActionFailedException("Не удалось провести возврат");
       IxteTra.stornedOrders.Add(orderId);
     }
@@ -384,23 +354,13 @@ namespace Resto.Front.Api.IxteTra
     private void OrderStorned((IOrder order, Guid terminalId, IUser user) tuple)
     {
       PluginContext.Log.Info("OrderStorned");
-      if (tuple.order.Payments.Any<IPaymentItem>((Func<IPaymentItem, bool>) (p =>
-      {
-        Guid id = p.Type.Id;
-        Guid? id1 = IxteTra.CreditPaymentType?.Id;
-        return (id1.HasValue ? (id == id1.GetValueOrDefault() ? 1 : 0) : 0) != 0;
-      })))
+      if (tuple.order.Payments.Any<IPaymentItem>(p => p.Type.Id == IxteTra.CreditPaymentType?.Id))
       {
         PluginContext.Log.Info("Возврат оплат");
         IxteTra.CancelAndReturn(tuple.order);
         return;
       }
-      if (!tuple.order.Payments.Any<IPaymentItem>((Func<IPaymentItem, bool>) (p =>
-      {
-        Guid id = p.Type.Id;
-        Guid? id1 = IxteTra.DepositPaymentType?.Id;
-        return (id1.HasValue ? (id == id1.GetValueOrDefault() ? 1 : 0) : 0) != 0;
-      })))
+      if (!tuple.order.Payments.Any<IPaymentItem>(p => p.Type.Id == IxteTra.DepositPaymentType?.Id))
         return;
       PluginContext.Log.Info("Возврат оплат");
       IxteTra.CancelAndReturn(tuple.order);
@@ -411,11 +371,11 @@ namespace Resto.Front.Api.IxteTra
       PluginContext.Log.Info("CancelAndReturn");
       try
       {
-        if (!order.Payments.Any<IPaymentItem>((Func<IPaymentItem, bool>) (p =>
+        if (!order.Payments.Any<IPaymentItem>(p =>
         {
           Guid id = p.Type.Id;
           return id == IxteTra.CreditPaymentType?.Id || id == IxteTra.DepositPaymentType?.Id;
-        })))
+        }))
           return;
         if (!Ixvinex.Cancel(IxteTra.GetTId(order)))
           throw new PaymentActionFailedException("Не удалось провести возврат");
@@ -438,15 +398,15 @@ namespace Resto.Front.Api.IxteTra
       PluginContext.Log.Info("Возврат оплат");
       try
       {
-        string str = OperationArgumentExtensions.GetOrderAllExternalData(order, true)["CashlessTD"];
-        if (str == null)
+        string travelineExternalDataSerialized = OperationArgumentExtensions.GetOrderAllExternalData(order, true)["CashlessTD"];
+        if (travelineExternalDataSerialized == null)
           throw new PaymentActionFailedException("ERROR");
-        return JsonConvert.DeserializeObject<TravelineExternalData>(str).TransactionId;
+        return JsonConvert.DeserializeObject<TravelineExternalData>(travelineExternalDataSerialized).TransactionId;
       }
       catch (Exception ex)
       {
         PluginContext.Log.Info(ex.Message);
-        return (string) null;
+        return null;
       }
     }
 
@@ -467,12 +427,12 @@ namespace Resto.Front.Api.IxteTra
         PluginContext.Log.Info("GetCurrentBookingInfo");
         guests = this.GetCurrentBookingInfo(tuple.viewManager, roomNumber, guests);
         string posName = IxteTra.GetPosName(tuple.order.Id);
-        Application.Current.Dispatcher.Invoke((Action) (() =>
+        Application.Current.Dispatcher.Invoke(() =>
         {
           if (data != null)
           {
             Storage.RemoveData(tuple.order.Id);
-            data = (HotelData) null;
+            data = null;
           }
           data = new HotelData()
           {
@@ -484,7 +444,7 @@ namespace Resto.Front.Api.IxteTra
           Storage.AddData(data);
           Storage.SelectGuest(tuple.order.Id, guests.First<Guest>());
           Storage.Save();
-        }));
+        });
         if (data == null)
           throw new OperationCanceledException("Операция недоступна – гость еще не заселен");
       }
@@ -504,20 +464,20 @@ namespace Resto.Front.Api.IxteTra
     {
       try
       {
-        Reservation window = (Reservation) null;
-        ReservationViewModel viewModel = new ReservationViewModel(roomNumber, guests.ConvertAll<ReservationItem>((Converter<Guest, ReservationItem>) (g => new ReservationItem()
+        Reservation window = null;
+        ReservationViewModel viewModel = new ReservationViewModel(roomNumber, guests.ConvertAll<ReservationItem>(g => new ReservationItem()
         {
           Name = (g.firstName + " " + g.lastName + " " + (g.middleName ?? "")),
           Id = g.id
-        })));
-        Application.Current.Dispatcher.Invoke((Action) (() =>
+        }));
+        Application.Current.Dispatcher.Invoke(() =>
         {
           window = new Reservation(vm, viewModel);
           window.ShowDialog();
           if (string.IsNullOrEmpty(window.GuestId))
             throw new TravelineCancelException("Выбор гостя отменён пользователем.");
-        }));
-        return ((IEnumerable<Guest>) guests).Where<Guest>((Func<Guest, bool>) (g => g.id == window.GuestId)).ToList<Guest>();
+        });
+        return guests.Where<Guest>(g => g.id == window.GuestId).ToList<Guest>();
       }
       catch (TravelineCancelException ex)
       {
@@ -535,11 +495,11 @@ namespace Resto.Front.Api.IxteTra
     {
       PluginContext.Operations.GetHostTerminalPointsOfSale();
       PluginContext.Log.Info("BeforeProceedOrderPayment " + tuple.order.Status.ToString());
-      if (!tuple.order.Payments.Any<IPaymentItem>((Func<IPaymentItem, bool>) (p =>
+      if (!tuple.order.Payments.Any<IPaymentItem>(p =>
       {
-        Guid id1 = p.Type.Id;
-        return id1 == IxteTra.CreditPaymentType?.Id || id1 == IxteTra.DepositPaymentType?.Id;
-      })))
+        Guid id = p.Type.Id;
+        return id == IxteTra.CreditPaymentType?.Id || id == IxteTra.DepositPaymentType?.Id;
+      }))
         return;
       try
       {
@@ -547,42 +507,37 @@ namespace Resto.Front.Api.IxteTra
         PluginContext.Log.Info($"fiscalChequeBeforePaymentEnabled = {fiscalChequeBeforePaymentEnabled}");
         bool fastFoodOrder = tuple.order.IsFastFoodOrder;
         bool fiscalizedBeforePayment = tuple.order.IsFiscalizedBeforePayment;
-        bool flag1 = tuple.order.Payments.Any<IPaymentItem>((Func<IPaymentItem, bool>) (p =>
+        bool isFiscalizedPayment = tuple.order.Payments.Any<IPaymentItem>(p =>
         {
-          Guid id1 = p.Type.Id;
-          if (id1 == IxteTra.CreditPaymentType?.Id && (IxteTra.CreditPaymentType?.PrintCheque ?? false))
+          Guid id = p.Type.Id;
+          if (id == IxteTra.CreditPaymentType?.Id && (IxteTra.CreditPaymentType?.PrintCheque ?? false))
             return true;
-          return id1 == IxteTra.DepositPaymentType?.Id && (IxteTra.DepositPaymentType?.PrintCheque ?? false);
-        }));
-        bool flag2 = !fiscalizedBeforePayment && !flag1;
-        PluginContext.Log.Info($"isFiscalized = {fiscalizedBeforePayment} isFiskalizedPayment={flag1} shouldntFicalized {flag2}");
+          return id == IxteTra.DepositPaymentType?.Id && (IxteTra.DepositPaymentType?.PrintCheque ?? false);
+        });
+        bool shouldntFiscalize = !fiscalizedBeforePayment && !isFiscalizedPayment;
+        PluginContext.Log.Info($"isFiscalized = {fiscalizedBeforePayment} isFiskalizedPayment={isFiscalizedPayment} shouldntFicalized {shouldntFiscalize}");
         IScreen currentScreen = IxteTra.CurrentScreen;
-        bool flag3 = ((fiscalChequeBeforePaymentEnabled && fiscalizedBeforePayment) || !fiscalChequeBeforePaymentEnabled) && fastFoodOrder && (currentScreen is IOrderEditScreen || currentScreen is IOrderPayScreen);
-        bool flag4 = !fastFoodOrder && fiscalChequeBeforePaymentEnabled && fiscalizedBeforePayment && (currentScreen is ISectionSchemaScreen || currentScreen is IOrderPayScreen);
-        bool flag5 = !fiscalChequeBeforePaymentEnabled && currentScreen is IOrdersByTablesScreen;
-        Type type = currentScreen.GetType();
-        PluginContext.Log.Info(string.Format("Screen: {0} canPayFastFoodOrder = {1} canPayWithFiscalization = {2} canPayWithoutFiscalization = {3}", (object) type.Name, (object) flag3, (object) flag4, (object) flag5));
-        if (!flag2 && !flag3 && !flag4)
+        bool canPayFastFoodOrder = ((fiscalChequeBeforePaymentEnabled && fiscalizedBeforePayment) || !fiscalChequeBeforePaymentEnabled) && fastFoodOrder && (currentScreen is IOrderEditScreen || currentScreen is IOrderPayScreen);
+        bool canPayWithFiscalization = !fastFoodOrder && fiscalChequeBeforePaymentEnabled && fiscalizedBeforePayment && (currentScreen is ISectionSchemaScreen || currentScreen is IOrderPayScreen);
+        bool canPayWithoutFiscalization = !fiscalChequeBeforePaymentEnabled && currentScreen is IOrdersByTablesScreen;
+        Type screenType = currentScreen.GetType();
+        PluginContext.Log.Info(string.Format("Screen: {0} canPayFastFoodOrder = {1} canPayWithFiscalization = {2} canPayWithoutFiscalization = {3}", screenType.Name, canPayFastFoodOrder, canPayWithFiscalization, canPayWithoutFiscalization));
+        if (!shouldntFiscalize && !canPayFastFoodOrder && !canPayWithFiscalization)
           return;
         HotelData data = Storage.GetData(tuple.order.Id);
-        decimal num1 = tuple.order.Payments.Where<IPaymentItem>((Func<IPaymentItem, bool>) (p =>
+        decimal sum = tuple.order.Payments.Where<IPaymentItem>(p =>
         {
-          Guid id1 = p.Type.Id;
-          return id1 == IxteTra.CreditPaymentType?.Id || id1 == IxteTra.DepositPaymentType?.Id;
-        })).Sum<IPaymentItem>((Func<IPaymentItem, Decimal>) (x => x.Sum));
-        bool isCredit = tuple.order.Payments.Any<IPaymentItem>((Func<IPaymentItem, bool>) (p =>
-        {
-          Guid id1 = p.Type.Id;
-          Guid? id2 = IxteTra.CreditPaymentType?.Id;
-          return id2.HasValue && id1 == id2.GetValueOrDefault();
-        }));
+          Guid id = p.Type.Id;
+          return id == IxteTra.CreditPaymentType?.Id || id == IxteTra.DepositPaymentType?.Id;
+        }).Sum<IPaymentItem>(x => x.Sum);
+        bool isCredit = tuple.order.Payments.Any<IPaymentItem>(p => p.Type.Id == IxteTra.CreditPaymentType?.Id);
         if (!isCredit)
         {
-          decimal num2 = data.Selected.roomStays.FirstOrDefault<RoomStay>()?.deposit?.amount ?? 0M;
-          if (num1 > (data.Selected.roomStays.FirstOrDefault<RoomStay>()?.deposit?.amount ?? 0M))
+          decimal depositAmount = data.Selected.roomStays.FirstOrDefault<RoomStay>()?.deposit?.amount ?? 0M;
+          if (sum > depositAmount)
           {
-            PluginContext.Operations.AddWarningMessage(string.Format("Не удалось провести оплату, сумма депозита({0:0.00}) меньше оплачиваемой суммы заказа", (object) num2), "TraveLinePLugin");
-            throw new OperationCanceledException(string.Format("Не удалось провести оплату, сумма депозита({0:0.00}) меньше оплачиваемой суммы заказа", (object) num2));
+            PluginContext.Operations.AddWarningMessage(string.Format("Не удалось провести оплату, сумма депозита({0:0.00}) меньше оплачиваемой суммы заказа", depositAmount), "TraveLinePLugin");
+            throw new OperationCanceledException(string.Format("Не удалось провести оплату, сумма депозита({0:0.00}) меньше оплачиваемой суммы заказа", depositAmount));
           }
         }
         PaymentResponse paymentResponse = Ixvinex.Payment(new PaymentRequest()
@@ -590,7 +545,7 @@ namespace Resto.Front.Api.IxteTra
           guestId = data.Selected.id,
           paymentMethod = isCredit ? "Credit" : "Deposit",
           roomStayId = data.Selected.roomStays.FirstOrDefault<RoomStay>()?.id,
-          services = IxteTra.GetServices(num1, tuple.order),
+          services = IxteTra.GetServices(sum, tuple.order),
           receipt = new Receipt()
           {
             PaymentMethodAttributeType = PaymentMethodType.Credit
@@ -601,7 +556,7 @@ namespace Resto.Front.Api.IxteTra
           PluginContext.Operations.AddWarningMessage("Не удалось провести оплату", "TraveLinePLugin");
           throw new OperationCanceledException("Не удалось провести оплату");
         }
-        IxteTra.SaveData(tuple.order, tuple.operationService, num1, paymentResponse.transactionId);
+        IxteTra.SaveData(tuple.order, tuple.operationService, sum, paymentResponse.transactionId);
       }
       catch (PaymentActionFailedException ex)
       {
@@ -617,12 +572,12 @@ namespace Resto.Front.Api.IxteTra
 
     public static List<Service> GetServices(decimal sum, IOrder order)
     {
-      decimal resultSun = order.ResultSum;
-      decimal num = sum / resultSun;
+      decimal orderSum = order.ResultSum;
+      decimal multiplierForLine = sum / orderSum;
       List<Service> services = new List<Service>();
-      foreach (IOrderProductItem orderProductItem in order.Items.Where<IOrderRootItem>((Func<IOrderRootItem, bool>) (item => item is IOrderProductItem)).Select<IOrderRootItem, IOrderProductItem>((Func<IOrderRootItem, IOrderProductItem>) (item => item as IOrderProductItem)).Where<IOrderProductItem>((Func<IOrderProductItem, bool>) (item => !item.Deleted)))
+      foreach (IOrderProductItem orderProductItem in order.Items.OfType<IOrderProductItem>().Where(item => !item.Deleted))
       {
-        decimal amount = Math.Round(orderProductItem.ResultSum * num, 2);
+        decimal amount = Math.Round(orderProductItem.ResultSum * multiplierForLine, 2);
         sum -= amount;
         services.Add(new Service()
         {
@@ -667,9 +622,9 @@ namespace Resto.Front.Api.IxteTra
         TransactionId = transactionId,
         Sum = sum
       };
-      string str = JsonConvert.SerializeObject((object) travelineExternalData);
-      PluginContext.Log.Info("AddOrderExternalData\r\n" + str);
-      os.AddOrderExternalData("CashlessTD", new ExternalDataItem(str, true), PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin("PIN_PLACEHOLDER"));
+      string externalData = JsonConvert.SerializeObject(travelineExternalData);
+      PluginContext.Log.Info("AddOrderExternalData\r\n" + externalData);
+      os.AddOrderExternalData("CashlessTD", new ExternalDataItem(externalData, true), PluginContext.Operations.GetOrderById(order.Id), os.AuthenticateByPin("PIN_PLACEHOLDER"));
     }
 
     public static IScreen CurrentScreen { get; set; }
@@ -679,13 +634,13 @@ namespace Resto.Front.Api.IxteTra
       IxteTra.CurrentScreen = screen;
       try
       {
-        Application.Current.Dispatcher.Invoke((Action) (() =>
+        Application.Current.Dispatcher.Invoke(() =>
         {
           if (screen is IOrderEditScreen)
             PluginContext.Log.Info("Show");
           else
             PluginContext.Log.Info("Hide");
-        }));
+        });
       }
       catch (Exception ex)
       {
@@ -714,15 +669,15 @@ namespace Resto.Front.Api.IxteTra
           {
             if (!PluginContext.Operations.GetHostTerminalSettings().IsMainTerminal || args.Entity.Status != OrderStatus.Closed)
               return;
-            IEnumerable<IPaymentItem> paymentItems = clientOrder.Payments.Where<IPaymentItem>((Func<IPaymentItem, bool>) (p =>
+            IEnumerable<IPaymentItem> otherPayments = clientOrder.Payments.Where<IPaymentItem>(p =>
             {
               Guid id = p.Type.Id;
-              return !((IEnumerable<Guid?>) this._validPaymentsTypeIds).Contains<Guid?>(new Guid?(id));
-            }));
-            if (!paymentItems.Any<IPaymentItem>())
+              return !this._validPaymentsTypeIds.Contains<Guid?>(id);
+            });
+            if (!otherPayments.Any<IPaymentItem>())
               return;
             PluginContext.Log.Info("Попали сюда потому что есть оплата другой валютой");
-            this.ProcessPaymentsForOrder(args.Entity.Id, paymentItems);
+            this.ProcessPaymentsForOrder(args.Entity.Id, otherPayments);
           }
         }
       }
@@ -760,21 +715,21 @@ namespace Resto.Front.Api.IxteTra
         return;
       using (ManualResetEvent uiThreadStartedSignal = new ManualResetEvent(false))
       {
-        Thread thread = new Thread((ThreadStart) (() =>
+        Thread thread = new Thread(() =>
         {
           Application app = new Application()
           {
             ShutdownMode = ShutdownMode.OnExplicitShutdown
           };
-          StartupEventHandler startupHandler = (StartupEventHandler) null;
-          startupHandler = (StartupEventHandler) ((s, e) =>
+          StartupEventHandler startupHandler = null;
+          startupHandler = (s, e) =>
           {
             uiThreadStartedSignal.Set();
             app.Startup -= startupHandler;
-          });
+          };
           app.Startup += startupHandler;
           app.Run();
-        }));
+        });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         uiThreadStartedSignal.WaitOne();
